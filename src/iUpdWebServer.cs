@@ -98,15 +98,17 @@ namespace iUpdWebSrv
       }
 
       /// <summary>
-      /// Stops the listener first so the blocking accept returns, then aborts the listening thread.
-      /// If Start was never called, the resulting exception is swallowed.
+      /// Aborts the listening thread first, which ends its blocking accept, then stops the listener.
+      /// Stopping the listener first leaves the thread failing accepts in a loop, and an abort that
+      /// lands in that loop can crash the Mono runtime. If Start was never called, the resulting
+      /// exception is swallowed.
       /// </summary>
       public void Stop()
       {
          try
          {
-            tcpListener.Stop();
             iUpdWebSrvThread.Abort();
+            tcpListener.Stop();
          }
          catch { }
       }
