@@ -1,5 +1,5 @@
 using System;
-using System.Collections.Generic;
+using System.Collections.Concurrent;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -7,7 +7,6 @@ using System.Net.Sockets;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
-using iUpdWebSrv;
 using Xunit;
 
 namespace iUpdWebSrv.Tests
@@ -25,7 +24,7 @@ namespace iUpdWebSrv.Tests
       private readonly string rootDir;
       private readonly int port;
       private readonly iUpdWebServer server = new iUpdWebServer();
-      private readonly List<string> messages = new List<string>();
+      private readonly ConcurrentQueue<string> messages = new ConcurrentQueue<string>();
 
       public iUpdWebServerTests()
       {
@@ -37,10 +36,10 @@ namespace iUpdWebSrv.Tests
          probe.Stop();
          server.Port = port;
          server.RootDir = rootDir;
-         server.OnMessage += delegate(iUpdWebServerEventArgs e) { lock (messages) messages.Add(e.Message); };
+         server.OnMessage += delegate(iUpdWebServerEventArgs e) { messages.Enqueue(e.Message); };
          server.Start();
          // The listener is started before this message is sent.
-         for (int i = 0; i < 100 && !Messages().Contains("Listening On: " + port); i++)
+         for (int i = 0; i < 100 && !messages.Contains("Listening On: " + port); i++)
             Thread.Sleep(50);
       }
 
@@ -48,12 +47,6 @@ namespace iUpdWebSrv.Tests
       {
          server.Stop();
          Directory.Delete(baseDir, true);
-      }
-
-      private string[] Messages()
-      {
-         lock (messages)
-            return messages.ToArray();
       }
 
       // Sends the text, shuts the sending side and returns the whole reply.
@@ -72,18 +65,12 @@ namespace iUpdWebSrv.Tests
          }
       }
 
-      private static byte[] RandomBytes(int count, int seed)
-      {
-         byte[] bytes = new byte[count];
-         new Random(seed).NextBytes(bytes);
-         return bytes;
-      }
-
       [Fact]
       public void ServesRootFileWithHeadersAndExactBytes()
       {
          // Larger than one send buffer, which Linux grows on loopback up to tcp_wmem's 4 MB.
-         byte[] content = RandomBytes(10000000, 1);
+         byte[] content = new byte[10000000];
+         new Random(1).NextBytes(content);
          File.WriteAllBytes(Path.Combine(rootDir, "big.bin"), content);
 
          string reply = Request("GET /big.bin HTTP/1.1\r\n\r\n");
@@ -114,7 +101,7 @@ namespace iUpdWebSrv.Tests
          File.WriteAllText(Path.Combine(baseDir, "secret.txt"), "secret");
 
          Assert.Equal("HTTP/1.1 404 Not Found\n\n", Request("GET /missing.txt HTTP/1.1\r\n\r\n"));
-         Assert.Contains("File not Found: missing.txt", Messages());
+         Assert.Contains("File not Found: missing.txt", messages);
          Assert.Equal("HTTP/1.1 404 Not Found\n\n", Request("GET / HTTP/1.1\r\n\r\n"));
          Assert.DoesNotContain("secret", Request("GET /../secret.txt HTTP/1.1\r\n\r\n"));
       }
@@ -131,7 +118,7 @@ namespace iUpdWebSrv.Tests
          File.WriteAllText(Path.Combine(rootDir, "a.txt"), "a");
 
          Assert.Equal(String.Empty, Request("GARBAGE"));
-         Assert.Contains(Messages(), m => m.Contains("IndexOutOfRangeException"));
+         Assert.Contains(messages, m => m.Contains("IndexOutOfRangeException"));
          Assert.EndsWith("\n\na", Request("GET /a.txt HTTP/1.1\r\n\r\n"));
       }
 
@@ -149,9 +136,9 @@ namespace iUpdWebSrv.Tests
          Request("GET /" + name + " HTTP/1.1\r\n\r\n");
 
          string expected = "Client: 127.0.0.1 request File: " + name;
-         Assert.Contains("Listening On: " + port, Messages());
-         Assert.Contains("Directory: " + rootDir, Messages());
-         Assert.Equal(2, Messages().Count(m => m == expected));
+         Assert.Contains("Listening On: " + port, messages);
+         Assert.Contains("Directory: " + rootDir, messages);
+         Assert.Equal(2, messages.Count(m => m == expected));
          Assert.Equal(1, removedCount);
          string logFile = Path.Combine(Path.GetDirectoryName(typeof(iUpdWebServer).Assembly.Location), "iUpdWebSrvLog.txt");
          string line = File.ReadAllLines(logFile).First(l => l.EndsWith(": " + expected));
@@ -178,7 +165,8 @@ namespace iUpdWebSrv.Tests
       {
          Task<bool>[] clients = Enumerable.Range(0, 6).Select(i =>
          {
-            byte[] content = RandomBytes(100000, i);
+            byte[] content = new byte[100000];
+            new Random(i).NextBytes(content);
             File.WriteAllBytes(Path.Combine(rootDir, i + ".bin"), content);
             return Task.Run(() => Request("GET /" + i + ".bin HTTP/1.1\r\n\r\n").EndsWith("\n\n" + Latin1.GetString(content)));
          }).ToArray();
