@@ -138,7 +138,7 @@ namespace iUpdWebSrv
                                  // follows ends the header block.
                                  strmsg = "HTTP/1.1 200 Ok\n";
                                  strmsg += "Server: iUpdWebSerber\n";
-                                 strmsg += "Date: " + DateTime.Now.ToString("r") + "\n";
+                                 strmsg += "Date: " + DateTime.UtcNow.ToString("r") + "\n";
                                  strmsg += "Content-type: application/iUpdateFile\n";
                                  strmsg += "Expires: Sat, 26 Jul 1997 05:00:00 GMT\n";
                                  strmsg += "Cache-Control: no-cache\n";
@@ -173,8 +173,9 @@ namespace iUpdWebSrv
                          finally
                          {
                              // Released in finally so a failure while sending does not leave later
-                             // requests blocked on the mutex.
+                             // requests blocked on the mutex, and this request's handle is closed.
                              mutex.ReleaseMutex();
+                             mutex.Close();
                          }
                      }
                      else

@@ -83,11 +83,13 @@ namespace iUpdWebSrv
 
       internal void WriteLog(string EventMessage)
       {
-         // Handlers run on the calling worker thread, not on the thread that subscribed.
-         if (_message_handler != null)
+         // Handlers run on the calling worker thread, not on the thread that subscribed. The field
+         // is read once, so a handler removed on another thread cannot leave it null before the call.
+         MessageHandler handler = _message_handler;
+         if (handler != null)
          {
             iUpdWebServerEventArgs e = new iUpdWebServerEventArgs(EventMessage);
-            _message_handler(e);
+            handler(e);
          }
       }
 
