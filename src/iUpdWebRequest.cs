@@ -29,8 +29,8 @@ namespace iUpdWebSrv
       private void AddToLog(string message) {
          try
          {
-            string rootDir = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
-            string LogFile = Path.Combine(rootDir, "iUpdWebSrvLog.txt");
+            string assemblyDir = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
+            string LogFile = Path.Combine(assemblyDir, "iUpdWebSrvLog.txt");
             // Creates the log file next to the assembly on first use and appends to it after that.
             TextWriter tw = !File.Exists(LogFile) ? File.CreateText(LogFile) : File.AppendText(LogFile);
             try
@@ -57,7 +57,7 @@ namespace iUpdWebSrv
          try
          {
              readBuffer = new byte[tcpClient.ReceiveBufferSize];
-             String MyData = "";
+             String requestData = "";
              int bytesRead = 0;
              using (NetworkStream stream = tcpClient.GetStream())
              {
@@ -66,15 +66,15 @@ namespace iUpdWebSrv
                      do
                      {
                          // Reads until nothing more is buffered on the socket, so bytes that
-                         // arrive after that are not part of MyData.
+                         // arrive after that are not part of requestData.
                          bytesRead = stream.Read(readBuffer, 0, readBuffer.Length);
-                         MyData += Encoding.ASCII.GetString(readBuffer, 0, bytesRead);
+                         requestData += Encoding.ASCII.GetString(readBuffer, 0, bytesRead);
                      }
                      while (stream.DataAvailable);
 
                      String strmsg = String.Empty;
                      // Check for empty string.
-                     if (!String.IsNullOrEmpty(MyData))
+                     if (!String.IsNullOrEmpty(requestData))
                      {
                          // The named mutex makes request handling one at a time across all threads
                          // and processes that open the same name.
@@ -90,9 +90,9 @@ namespace iUpdWebSrv
                              // On first use the mutex is created with a rule that grants
                              // authenticated users Modify and Synchronize, so processes under
                              // other accounts can open and wait on it.
-                             SecurityIdentifier everyoneSid = new SecurityIdentifier(WellKnownSidType.AuthenticatedUserSid, null);
+                             SecurityIdentifier authenticatedUsersSid = new SecurityIdentifier(WellKnownSidType.AuthenticatedUserSid, null);
                              MutexSecurity mSec = new MutexSecurity();
-                             MutexAccessRule rule = new MutexAccessRule(everyoneSid, MutexRights.Modify | MutexRights.Synchronize, AccessControlType.Allow);
+                             MutexAccessRule rule = new MutexAccessRule(authenticatedUsersSid, MutexRights.Modify | MutexRights.Synchronize, AccessControlType.Allow);
                              mSec.AddAccessRule(rule);
                              mutex = new Mutex(false, mutexName, out createNew, mSec);
                          }
@@ -109,7 +109,7 @@ namespace iUpdWebSrv
                              // The request line is "METHOD PATH VERSION", so tokens[1] is the
                              // path. A request without a space throws here, and the exception is
                              // caught and logged below.
-                             string[] tokens = MyData.Split(' ');
+                             string[] tokens = requestData.Split(' ');
 
                              // Example: "/pkg/new%20file.zip" becomes "pkg\new file.zip". Only %20
                              // is decoded, and every ".." is removed.
@@ -125,8 +125,8 @@ namespace iUpdWebSrv
                              // Check to see if the file exists or not.
                              string fullFilename = Path.Combine(parent.rootDir, filename);
 
-                             FileInfo FileDir = new FileInfo(fullFilename);
-                             if (FileDir.Exists == true)
+                             FileInfo fileInfo = new FileInfo(fullFilename);
+                             if (fileInfo.Exists == true)
                              {
                                  string client = ((System.Net.IPEndPoint)(tcpClient.Client.RemoteEndPoint)).Address.ToString();
                                  // The log records the requested path as sent, with only its
@@ -142,15 +142,15 @@ namespace iUpdWebSrv
                                  strmsg += "Content-type: application/iUpdateFile\n";
                                  strmsg += "Expires: Sat, 26 Jul 1997 05:00:00 GMT\n";
                                  strmsg += "Cache-Control: no-cache\n";
-                                 strmsg += "Content-Disposition: filename= " + Path.GetFileName(FileDir.FullName) + "\n";
+                                 strmsg += "Content-Disposition: filename= " + Path.GetFileName(fileInfo.FullName) + "\n";
                                  // The length comes from FileInfo when the header is built. The
                                  // body is then streamed in chunks of SendBufferSize.
-                                 strmsg += "Content-Length: " + FileDir.Length + "\n";
+                                 strmsg += "Content-Length: " + fileInfo.Length + "\n";
                                  strmsg += "Content-Transfer-Encoding: binary\n";
                                  strmsg += "\n";
                                  byte[] HeaderData = Encoding.ASCII.GetBytes(strmsg);
                                  stream.Write(HeaderData, 0, HeaderData.Length);
-                                 using (FileStream sourceStream = FileDir.Open(FileMode.Open, FileAccess.Read, FileShare.Read))
+                                 using (FileStream sourceStream = fileInfo.Open(FileMode.Open, FileAccess.Read, FileShare.Read))
                                  {
                                      byte[] buffer = new byte[tcpClient.SendBufferSize];
                                      int bytesCount;
