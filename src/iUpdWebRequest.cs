@@ -85,7 +85,7 @@ namespace iUpdWebSrv
                          {
                              mutex = Mutex.OpenExisting(mutexName);
                          }
-                         catch (System.Threading.WaitHandleCannotBeOpenedException)
+                         catch (WaitHandleCannotBeOpenedException)
                          {
                              // On first use the mutex is created with a rule that grants
                              // authenticated users Modify and Synchronize, so processes under
@@ -96,7 +96,7 @@ namespace iUpdWebSrv
                              mSec.AddAccessRule(rule);
                              mutex = new Mutex(false, mutexName, out createNew, mSec);
                          }
-                         catch (System.UnauthorizedAccessException)
+                         catch (UnauthorizedAccessException)
                          {
                              // Reached when the mutex exists but the default open asks for more
                              // rights than were granted. Requesting only Modify and Synchronize
@@ -126,9 +126,9 @@ namespace iUpdWebSrv
                              string fullFilename = Path.Combine(parent.rootDir, filename);
 
                              FileInfo fileInfo = new FileInfo(fullFilename);
-                             if (fileInfo.Exists == true)
+                             if (fileInfo.Exists)
                              {
-                                 string client = ((System.Net.IPEndPoint)(tcpClient.Client.RemoteEndPoint)).Address.ToString();
+                                 string client = ((IPEndPoint)tcpClient.Client.RemoteEndPoint).Address.ToString();
                                  // The log records the requested path as sent, with only its
                                  // slashes changed.
                                  string file = tokens[1].Replace("/", "\\").Trim('\\');

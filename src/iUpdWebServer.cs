@@ -29,7 +29,7 @@ namespace iUpdWebSrv
             {
                oldHandler = currentHandler;
                MessageHandler newHandler = (MessageHandler)Delegate.Combine(oldHandler, value);
-               currentHandler = System.Threading.Interlocked.CompareExchange<MessageHandler>(ref _message_handler, newHandler, oldHandler);
+               currentHandler = Interlocked.CompareExchange(ref _message_handler, newHandler, oldHandler);
             } while ((Object)currentHandler != (Object)oldHandler);
          }
          remove
@@ -40,7 +40,7 @@ namespace iUpdWebSrv
             {
                oldHandler = currentHandler;
                MessageHandler newHandler = (MessageHandler)Delegate.Remove(oldHandler, value);
-               currentHandler = System.Threading.Interlocked.CompareExchange<MessageHandler>(ref _message_handler, newHandler, oldHandler);
+               currentHandler = Interlocked.CompareExchange(ref _message_handler, newHandler, oldHandler);
             } while ((Object)currentHandler != (Object)oldHandler);
          }
       }

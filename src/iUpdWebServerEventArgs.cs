@@ -12,7 +12,6 @@ namespace iUpdWebSrv
         }
 
         public iUpdWebServerEventArgs(string message)
-            :base()
         {
             // Stored as given without checks; a null message is returned as null.
             this.message = message;
